@@ -408,7 +408,7 @@ public static class BoseService
             udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
 
             var bytes = Encoding.ASCII.GetBytes(msg);
-            var mcast = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+            var mcast = new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("TUNEBIT_SSDP_ADDRESS") ?? "239.255.255.250"), 1900);
             // UDP does not guarantee delivery, so the M-SEARCH goes out twice, 200 ms apart.
             await udp.SendAsync(bytes, bytes.Length, mcast);
             await Task.Delay(200);

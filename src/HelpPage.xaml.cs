@@ -1,5 +1,3 @@
-using TuneBitsApp.Services;
-
 namespace TuneBitsApp
 {
     public partial class HelpPage : ContentPage

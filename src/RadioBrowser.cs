@@ -13,7 +13,7 @@ namespace TuneBitsApp
         /// Each request may take up to 8 seconds, so six failing mirrors can take about 48 seconds.
         /// </summary>
         static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
-        static readonly string[] Mirrors = {
+        static readonly string[] Mirrors = Environment.GetEnvironmentVariable("TUNEBIT_RADIOBROWSER")?.Split(',') ?? new[] {
             "http://de1.api.radio-browser.info", "http://fi1.api.radio-browser.info",
             "http://nl1.api.radio-browser.info", "http://all.api.radio-browser.info",
             "https://de1.api.radio-browser.info", "https://all.api.radio-browser.info"
