@@ -33,9 +33,9 @@ namespace Microsoft.Maui
         protected override void OnCreate(Bundle? savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            var context = TuneBitPhone.Device.Current.Context(MauiApplication.Current.Services);
+            var context = TuneBitPhone.Handset.Current.Context(MauiApplication.Current.Services);
             var window = MauiApplication.Current.Application.CreateWindow(new ActivationState(context));
-            TuneBitPhone.Device.Current.Show(window);
+            TuneBitPhone.Handset.Current.Show(window);
             window.Created();
             window.Activated();
             window.Resumed();

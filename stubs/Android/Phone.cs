@@ -125,7 +125,7 @@ sealed class PlainWindowHandler() : ElementHandler<IWindow, object>(new Property
 }
 
 /// <summary>The services of the phone's handlers: its dialogs, then the app's own services.</summary>
-sealed class PhoneServices(IServiceProvider app, Device phone) : IKeyedServiceProvider
+sealed class PhoneServices(IServiceProvider app, Handset phone) : IKeyedServiceProvider
 {
     public object? GetService(Type serviceType) => app.GetService(serviceType);
 
@@ -144,9 +144,9 @@ sealed class PhoneServices(IServiceProvider app, Device phone) : IKeyedServicePr
 sealed record Dialog(string Title, string Message, string? Accept, string? Cancel, string? Value, Func<string, bool> Answer);
 
 /// <summary>The phone running the app in this process.</summary>
-public sealed class Device
+public sealed class Handset
 {
-    internal static Device Current { get; private set; } = null!;
+    internal static Handset Current { get; private set; } = null!;
 
     static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
@@ -169,15 +169,15 @@ public sealed class Device
     /// Starts the app as Android does: the [Application] class and its OnCreate, then the
     /// [Activity(MainLauncher = true)] class, whose window the phone shows.
     /// </summary>
-    public static Device Start(string dataDir)
+    public static Handset Start(string dataDir)
     {
         // The phone's network is this machine.
         foreach (var (name, value) in new[] { ("TUNEBIT_SSDP_ADDRESS", "127.0.0.1"), ("TUNEBIT_RADIOBROWSER", "http://127.0.0.1:8095") })
             Environment.SetEnvironmentVariable(name, Environment.GetEnvironmentVariable(name) ?? value);
         UseData(dataDir);
-        var phone = Current = new Device();
+        var phone = Current = new Handset();
         DispatcherProvider.SetCurrent(phone._ui);
-        var types = typeof(Device).Assembly.GetTypes();
+        var types = typeof(Handset).Assembly.GetTypes();
         phone._ui.Run(() =>
         {
             var app = (Android.App.Application)Activator.CreateInstance(
@@ -202,12 +202,14 @@ public sealed class Device
         var handler = new PlainWindowHandler();
         handler.SetMauiContext(_context!);
         _window.Handler = handler;
+        // The window's page gets its handler after the window's, as on a phone; dialogs need that.
         Attach(_window.Page!);
+        if (_window.Page is Shell shell) Attach(shell.CurrentPage);
     }
 
     void Attach(Page page)
     {
-        if (page.Handler != null) return;
+        if (page.Handler != null || _window?.Handler == null) return;
         var handler = new PlainViewHandler();
         handler.SetMauiContext(_context!);
         page.Handler = handler;
@@ -246,7 +248,8 @@ public sealed class Device
         _items.Clear();
         var page = _window!.Navigation.ModalStack.LastOrDefault()
                    ?? (_window.Page is Shell shell ? shell.CurrentPage : _window.Page)!;
-        var sb = new StringBuilder($"== {page.Title} ==\n");
+        // The title bar, with the colour the page is drawn in.
+        var sb = new StringBuilder($"== {page.Title} ==  {page.BackgroundColor?.ToArgbHex()}\n");
         Walk(page, sb, false);
         if (_dialog is { } d)
         {
@@ -260,6 +263,11 @@ public sealed class Device
     void Walk(Element e, StringBuilder sb, bool inTap)
     {
         if (e is VisualElement { IsVisible: false }) return;
+        if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+        {
+            Add(sb, v, "tap", "(" + string.Join(" | ", Texts(v)) + ")");
+            inTap = true;
+        }
         switch (e)
         {
             case Label l:
@@ -290,11 +298,6 @@ public sealed class Device
                 }
                 return;
         }
-        if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
-        {
-            Add(sb, v, "tap", "(" + string.Join(" | ", Texts(v)) + ")");
-            inTap = true;
-        }
         foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>())
             Walk(child, sb, inTap);
     }
@@ -308,8 +311,8 @@ public sealed class Device
 
     void Add(StringBuilder sb, Element target, string kind, string display)
     {
-        // A control is also found by the text of the card (Border) it sits in.
-        var card = kind == "tap" && display.StartsWith('(') ? null : Parents(target).OfType<Border>().FirstOrDefault();
+        // A control is also found by the text around it: its card (Border), else its layout.
+        var card = kind == "tap" && display.StartsWith('(') ? null : Parents(target).OfType<Border>().FirstOrDefault() ?? target.Parent;
         _items.Add((target, kind, display + (card == null ? "" : " " + string.Join(" ", Texts(card)))));
         sb.Append($"[{_items.Count}] {display}\n");
     }
