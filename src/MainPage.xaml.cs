@@ -1012,7 +1012,8 @@ public partial class MainPage : ContentPage
     // and a zone request.
     async Task SeedState(Speaker sp)
     {
-        var (standby, text, location, volume) = await BoseService.GetState(sp.Ip);
+        var (on, text, location, volume) = await BoseService.GetState(sp.Ip);
+        var standby = !on;
         var zone = await BoseService.GetZoneInfo(sp, _speakers);
         var role = zone.Role;
         var masterName = zone.Master != null ? DisplayName(zone.Master) : "";

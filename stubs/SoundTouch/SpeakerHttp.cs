@@ -2,8 +2,10 @@
 // calls (BoseService, SpeakerMonitor): what one speaker answers on its port-8090 API, its UPnP
 // AVTransport control and its "gabbo" websocket, all from its kept state.
 using System.Net.WebSockets;
+using System.Security;
 using System.Text;
 using System.Threading.Channels;
+using System.Xml;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
 
@@ -17,43 +19,32 @@ public sealed partial class Speakers
 
     async Task Api(Speaker s, HttpContext ctx)
     {
-        var path = ctx.Request.Path.Value?.TrimStart('/') ?? "";
+        var path = ctx.Request.Path.Value!.TrimStart('/');
         if (HttpMethods.IsGet(ctx.Request.Method))
         {
-            XElement? doc;
+            string? doc;
             lock (_gate)
-            {
-                doc = path switch
-                {
-                    "info" => Info(s),
-                    "now_playing" => NowPlaying(s),
-                    "volume" => VolumeXml(s),
-                    "getZone" => ZoneXml(s),
-                    _ => null,
-                };
-            }
+                doc = path switch { "info" => Info(s), "now_playing" => NowPlaying(s), "volume" => VolumeXml(s), "getZone" => ZoneXml(s), _ => null };
             await Reply(ctx, doc == null ? 404 : 200, doc ?? Errors(s, "no such path: /" + path));
             return;
         }
-        if (!HttpMethods.IsPost(ctx.Request.Method) || path is not ("volume" or "key" or "setZone" or "addZoneSlave" or "removeZoneSlave"))
+        Func<XElement, string?>? act = path switch
+        {
+            "volume" => body => SetVolume(s, body),
+            "key" => body => Key(s, body),
+            "setZone" or "addZoneSlave" or "removeZoneSlave" => body => ZoneChange(s, path, body),
+            _ => null,
+        };
+        if (act == null || !HttpMethods.IsPost(ctx.Request.Method))
         {
             await Reply(ctx, 404, Errors(s, $"no such path: {ctx.Request.Method} /{path}"));
             return;
         }
-        XElement body;
+        XElement? body = null;
         try { body = XElement.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync()); }
-        catch (Exception ex)
-        {
-            await Reply(ctx, 400, Errors(s, "malformed XML: " + ex.Message));
-            return;
-        }
-        var error = Change(() => path switch
-        {
-            "volume" => SetVolume(s, body),
-            "key" => Key(s, body),
-            _ => ZoneChange(s, path, body),
-        });
-        await Reply(ctx, error == null ? 200 : 400, error == null ? new XElement("status", "/" + path) : Errors(s, error));
+        catch (XmlException) { }
+        var error = body == null ? "malformed XML" : Change(() => act(body));
+        await Reply(ctx, error == null ? 200 : 400, error == null ? $"<status>/{path}</status>" : Errors(s, error));
     }
 
     static string? SetVolume(Speaker s, XElement body)
@@ -64,7 +55,7 @@ public sealed partial class Speakers
         return null;
     }
 
-    // POWER press then release toggles standby and on.
+    // POWER press then release toggles standby and on (on again: the last stream or source).
     string? Key(Speaker s, XElement body)
     {
         var state = (string?)body.Attribute("state");
@@ -75,21 +66,21 @@ public sealed partial class Speakers
         {
             s.PowerPressed = false;
             if (s.On) GoStandby(s);
-            else PowerOn(s);
+            else (s.On, s.Playing) = (true, s.Source != "");
         }
         return null;
     }
 
-    // setZone makes the zone of the listed members, addZoneSlave adds them, removeZoneSlave
-    // sends them to standby; a zone with no members left ends.
+    // setZone makes the zone of the listed members, addZoneSlave adds them, removeZoneSlave sends
+    // them to standby; a zone with no members left ends.
     string? ZoneChange(Speaker s, string path, XElement body)
     {
         if (body.Name != "zone" || !s.DeviceId.Equals((string?)body.Attribute("master"), StringComparison.OrdinalIgnoreCase))
-            return $"expected <zone master=\"{s.DeviceId}\"> with <member ipaddress=\"IP\">MAC</member> elements";
+            return $"expected <zone master=\"{s.DeviceId}\"> holding <member ipaddress=\"IP\">MAC</member> elements";
         var members = new List<Speaker>();
         foreach (var m in body.Elements("member"))
         {
-            var member = ByMac(m.Value);
+            var member = _list.FirstOrDefault(x => x.DeviceId.Equals(m.Value.Trim(), StringComparison.OrdinalIgnoreCase));
             if (member == null) return "unknown member: " + m.Value;
             if (member != s) members.Add(member);
         }
@@ -106,64 +97,44 @@ public sealed partial class Speakers
         return null;
     }
 
-    XElement Info(Speaker s) =>
-        new("info", new XAttribute("deviceID", s.DeviceId),
-            new XElement("name", s.Name),
-            new XElement("type", s.Type),
-            new XElement("moduleType", s.ModuleType),
-            new XElement("components",
-                new XElement("component",
-                    new XElement("componentCategory", "SCM"),
-                    new XElement("softwareVersion", s.Firmware))));
+    static string Info(Speaker s) =>
+        $"""<info deviceID="{s.DeviceId}"><name>{Esc(s.Name)}</name><type>SoundTouch 10</type><moduleType>sm2</moduleType>""" +
+        "<components><component><componentCategory>SCM</componentCategory><softwareVersion>27.0.6.46330.5043500</softwareVersion></component></components></info>";
 
     // A member reports its master's stream.
-    XElement NowPlaying(Speaker s)
+    string NowPlaying(Speaker s)
     {
-        var np = new XElement("nowPlaying", new XAttribute("deviceID", s.DeviceId));
-        if (!s.On)
-        {
-            np.Add(new XAttribute("source", "STANDBY"), new XElement("ContentItem", new XAttribute("source", "STANDBY")));
-            return np;
-        }
         var p = s.ZoneMaster ?? s;
-        var source = p.Source == "" ? "INVALID_SOURCE" : p.Source;
-        var item = new XElement("ContentItem", new XAttribute("source", source));
-        np.Add(new XAttribute("source", source), item);
-        if (p.Source == Upnp)
-        {
-            item.Add(new XAttribute("location", p.Uri), new XElement("itemName", p.Title));
-            np.Add(new XElement("track", p.Title), new XElement("artist"), new XElement("stationName", p.Title));
-        }
-        np.Add(new XElement("playStatus", p.Playing ? "PLAY_STATE" : "STOP_STATE"));
-        return np;
+        var source = Esc(!s.On ? "STANDBY" : p.Source == "" ? "INVALID_SOURCE" : p.Source);
+        var np = $"""<nowPlaying deviceID="{s.DeviceId}" source="{source}">""";
+        if (!s.On) return np + "<ContentItem source=\"STANDBY\" /></nowPlaying>";
+        var status = $"<playStatus>{(p.Playing ? "PLAY_STATE" : "STOP_STATE")}</playStatus></nowPlaying>";
+        if (p.Source != Upnp) return np + $"""<ContentItem source="{source}" />{status}""";
+        var title = Esc(p.Title);
+        return np + $"""<ContentItem source="UPNP" location="{Esc(p.Uri)}"><itemName>{title}</itemName></ContentItem>""" +
+               $"<track>{title}</track><artist /><stationName>{title}</stationName>{status}";
     }
 
-    static XElement VolumeXml(Speaker s) =>
-        new("volume", new XAttribute("deviceID", s.DeviceId),
-            new XElement("targetvolume", s.Volume),
-            new XElement("actualvolume", s.Volume),
-            new XElement("muteenabled", "false"));
+    static string VolumeXml(Speaker s) =>
+        $"""<volume deviceID="{s.DeviceId}"><targetvolume>{s.Volume}</targetvolume><actualvolume>{s.Volume}</actualvolume><muteenabled>false</muteenabled></volume>""";
 
-    // On the master and on each member; <zone /> outside a zone.
-    XElement ZoneXml(Speaker s)
+    // The same on the master and on each member; <zone /> outside a zone.
+    string ZoneXml(Speaker s)
     {
         var master = s.ZoneMaster ?? s;
-        var zone = new XElement("zone");
-        var members = MembersOf(master).ToList();
-        if (members.Count > 0)
-            zone.Add(new XAttribute("master", master.DeviceId),
-                     members.Select(m => new XElement("member", new XAttribute("ipaddress", m.Ip), m.DeviceId)));
-        return zone;
+        var members = MembersOf(master).Select(m => $"""<member ipaddress="{m.Ip}">{m.DeviceId}</member>""").ToList();
+        return members.Count == 0 ? "<zone />" : $"""<zone master="{master.DeviceId}">{string.Concat(members)}</zone>""";
     }
 
-    static XElement Errors(Speaker s, string message) =>
-        new("errors", new XAttribute("deviceID", s.DeviceId), new XElement("error", message));
+    static string Errors(Speaker s, string message) => $"""<errors deviceID="{s.DeviceId}"><error>{Esc(message)}</error></errors>""";
 
-    static Task Reply(HttpContext ctx, int status, XElement doc)
+    static string Esc(string text) => SecurityElement.Escape(text);
+
+    static Task Reply(HttpContext ctx, int status, string xml)
     {
         ctx.Response.StatusCode = status;
         ctx.Response.ContentType = "text/xml; charset=utf-8";
-        return ctx.Response.WriteAsync("<?xml version=\"1.0\" encoding=\"UTF-8\" ?>" + doc.ToString(SaveOptions.DisableFormatting));
+        return ctx.Response.WriteAsync("<?xml version=\"1.0\" encoding=\"UTF-8\" ?>" + xml);
     }
 
     // ---------------- UPnP on port 8091: description and AVTransport control ----------------
@@ -172,16 +143,8 @@ public sealed partial class Speakers
     {
         if (HttpMethods.IsGet(ctx.Request.Method) && ctx.Request.Path == "/description.xml")
         {
-            XNamespace d = "urn:schemas-upnp-org:device-1-0";
-            await Reply(ctx, 200, new XElement(d + "root",
-                new XElement(d + "device",
-                    new XElement(d + "deviceType", "urn:schemas-upnp-org:device:MediaRenderer:1"),
-                    new XElement(d + "friendlyName", s.Name),
-                    new XElement(d + "serviceList",
-                        new XElement(d + "service",
-                            new XElement(d + "serviceType", AvTransport),
-                            new XElement(d + "serviceId", "urn:upnp-org:serviceId:AVTransport"),
-                            new XElement(d + "controlURL", "/AVTransport/Control"))))));
+            await Reply(ctx, 200, $"""<root xmlns="urn:schemas-upnp-org:device-1-0"><device><deviceType>urn:schemas-upnp-org:device:MediaRenderer:1</deviceType><friendlyName>{Esc(s.Name)}</friendlyName>""" +
+                                  $"<serviceList><service><serviceType>{AvTransport}</serviceType><controlURL>/AVTransport/Control</controlURL></service></serviceList></device></root>");
             return;
         }
         if (!HttpMethods.IsPost(ctx.Request.Method) || ctx.Request.Path != "/AVTransport/Control")
@@ -192,49 +155,35 @@ public sealed partial class Speakers
         var action = ctx.Request.Headers["SOAPACTION"].ToString().Trim('"');
         action = action[(action.IndexOf('#') + 1)..];
         XElement? args = null;
-        try
-        {
-            args = XDocument.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync())
-                .Descendants().FirstOrDefault(e => e.Name.LocalName == action);
-        }
-        catch { }
-        var fault = args == null ? (402, "Invalid Args: no " + action + " element in a SOAP body") : action switch
+        try { args = XDocument.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync()).Descendants().FirstOrDefault(e => e.Name.LocalName == action); }
+        catch (XmlException) { }
+        var fault = args == null ? (402, $"Invalid Args: no {action} element in a SOAP body") : action switch
         {
             "Stop" => Change<(int, string)?>(() => { s.Playing = false; return null; }),
             "SetAVTransportURI" => SetUri(s, args),
-            "Play" => Change<(int, string)?>(() => StartPlay(s)),
+            "Play" => Change(() => StartPlay(s)),
             _ => (401, "Invalid Action: " + action),
         };
-        XNamespace env = "http://schemas.xmlsoap.org/soap/envelope/";
-        XNamespace u = AvTransport;
-        XNamespace c = "urn:schemas-upnp-org:control-1-0";
         var answer = fault is { } f
-            ? new XElement(env + "Fault",
-                new XElement("faultcode", "s:Client"),
-                new XElement("faultstring", "UPnPError"),
-                new XElement("detail", new XElement(c + "UPnPError",
-                    new XElement(c + "errorCode", f.Item1),
-                    new XElement(c + "errorDescription", f.Item2))))
-            : new XElement(u + (action + "Response"), new XAttribute(XNamespace.Xmlns + "u", u));
+            ? "<s:Fault><faultcode>s:Client</faultcode><faultstring>UPnPError</faultstring><detail><UPnPError xmlns=\"urn:schemas-upnp-org:control-1-0\">" +
+              $"<errorCode>{f.Item1}</errorCode><errorDescription>{Esc(f.Item2)}</errorDescription></UPnPError></detail></s:Fault>"
+            : $"""<u:{action}Response xmlns:u="{AvTransport}" />""";
         await Reply(ctx, fault == null ? 200 : 500,
-            new XElement(env + "Envelope", new XAttribute(XNamespace.Xmlns + "s", env), new XElement(env + "Body", answer)));
+            $"""<s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body>{answer}</s:Body></s:Envelope>""");
     }
 
     // Keeps CurrentURI and the dc:title of the DIDL-Lite in CurrentURIMetaData for the next Play.
     (int, string)? SetUri(Speaker s, XElement args)
     {
         string Arg(string name) => args.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value.Trim() ?? "";
-        var uri = Arg("CurrentURI");
+        var (uri, meta, title) = (Arg("CurrentURI"), Arg("CurrentURIMetaData"), "");
         if (uri == "") return (402, "Invalid Args: CurrentURI is empty");
-        var title = "";
-        var meta = Arg("CurrentURIMetaData");
         if (meta != "")
         {
-            XElement didl;
-            try { didl = XElement.Parse(meta); }
-            catch { return (714, "Illegal MIME-type: CurrentURIMetaData is not DIDL-Lite XML"); }
-            if (didl.Name.LocalName != "DIDL-Lite") return (714, "Illegal MIME-type: CurrentURIMetaData is not DIDL-Lite XML");
-            title = (string?)didl.Descendants(XName.Get("title", "http://purl.org/dc/elements/1.1/")).FirstOrDefault() ?? "";
+            XElement? didl = null;
+            try { didl = XElement.Parse(meta); } catch (XmlException) { }
+            if (didl?.Name.LocalName != "DIDL-Lite") return (714, "Illegal MIME-type: CurrentURIMetaData is not DIDL-Lite");
+            title = didl.Descendants(XName.Get("title", "http://purl.org/dc/elements/1.1/")).FirstOrDefault()?.Value ?? "";
         }
         lock (_gate) (s.NextUri, s.NextTitle) = (uri, title);
         return null;
@@ -256,24 +205,20 @@ public sealed partial class Speakers
             ctx.Response.StatusCode = 400;
             return;
         }
-        using var ws = await ctx.WebSockets.AcceptWebSocketAsync(
-            ctx.WebSockets.WebSocketRequestedProtocols.Contains("gabbo") ? "gabbo" : null);
+        using var ws = await ctx.WebSockets.AcceptWebSocketAsync(ctx.WebSockets.WebSocketRequestedProtocols.Contains("gabbo") ? "gabbo" : null);
         var queue = Channel.CreateUnbounded<string>();
         lock (_gate) s.Clients.Add(queue.Writer);
         var sending = Send(ws, queue.Reader);
         try
         {
-            // Messages from the client are read only to see it go.
+            // The client's own messages are read only to see it go.
             using var gone = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, _stop.Token);
             var buf = new byte[1024];
             while ((await ws.ReceiveAsync(buf, gone.Token)).MessageType != WebSocketMessageType.Close) { }
         }
         catch { }
-        finally
-        {
-            lock (_gate) s.Clients.Remove(queue.Writer);
-            queue.Writer.TryComplete();
-        }
+        lock (_gate) s.Clients.Remove(queue.Writer);
+        queue.Writer.TryComplete();
         await sending;
         if (ws.State == WebSocketState.CloseReceived)
             try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", _stop.Token); } catch { }
@@ -289,9 +234,8 @@ public sealed partial class Speakers
         catch { }
     }
 
-    static void Push(Speaker s, XElement update)
+    static void Push(Speaker s, string update)
     {
-        var msg = new XElement("updates", new XAttribute("deviceID", s.DeviceId), update).ToString(SaveOptions.DisableFormatting);
-        foreach (var client in s.Clients) client.TryWrite(msg);
+        foreach (var client in s.Clients) client.TryWrite($"""<updates deviceID="{s.DeviceId}">{update}</updates>""");
     }
 }

@@ -1,6 +1,6 @@
 // A plain stand-in of Bose SoundTouch speakers for running TuneBit here, written from the app's
-// calls (BoseService, SpeakerMonitor, MainPage): the speakers' state, their zones, SSDP, and what
-// the tests do "on the speaker itself".
+// calls (BoseService, SpeakerMonitor, MainPage): the speakers' kept state, their zones, SSDP, and
+// what the tests do "on the speaker itself".
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,18 +9,18 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace SoundTouchStandIn;
 
-/// <summary>One speaker as a test reads it. A zone member reports its master's stream.</summary>
+/// <summary>One speaker as a test reads it. A zone member reports its master's stream; ZoneMaster
+/// and ZoneMembers are the zone's MACs (null and empty outside a zone).</summary>
 public record SpeakerState(string Name, string Ip, string DeviceId, int Volume, bool Standby,
                            string StreamUri, string Title, string? ZoneMaster, IReadOnlyList<string> ZoneMembers);
 
 /// <summary>
-/// N speakers, speaker i on 127.0.0.(i+2): the port-8090 API, the "gabbo" websocket on 8080 and
-/// UPnP (description and AVTransport control) on 8091, all on the speaker's own address; SSDP for
-/// all of them on 127.0.0.1:1900. Disposing releases every port.
+/// N speakers, speaker i on 127.0.0.(i+2), each with the port-8090 API, the "gabbo" websocket on
+/// 8080 and UPnP (description and AVTransport control) on 8091; SSDP for all on 127.0.0.1:1900.
+/// Disposing releases every port.
 /// </summary>
 public sealed partial class Speakers : IAsyncDisposable, IDisposable
 {
@@ -31,33 +31,22 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
     readonly List<Speaker> _list = new();
     readonly List<WebApplication> _hosts = new();
     readonly CancellationTokenSource _stop = new();
-    readonly UdpClient _ssdp;
+    readonly UdpClient _ssdp = new(new IPEndPoint(IPAddress.Loopback, 1900));
     int _next;
 
-    Speakers()
-    {
-        _ssdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1900));
-        _ = Ssdp();
-    }
+    Speakers() => _ = Ssdp();
 
-    /// <summary>Starts one speaker per spec: "Name", or "Name:SOURCE" for one that is on at start
-    /// on a source with no stream (e.g. BLUETOOTH).</summary>
+    /// <summary>One speaker per spec: "Name", or "Name:SOURCE" for one that is on at start on a
+    /// source with no stream (e.g. BLUETOOTH).</summary>
     public static async Task<Speakers> Start(params string[] specs)
     {
         var speakers = new Speakers();
-        try
-        {
-            foreach (var spec in specs) await speakers.Add(spec);
-        }
-        catch
-        {
-            await speakers.DisposeAsync();
-            throw;
-        }
+        try { foreach (var spec in specs) await speakers.Add(spec); }
+        catch { await speakers.DisposeAsync(); throw; }
         return speakers;
     }
 
-    /// <summary>Starts one more speaker, e.g. one that comes on after the app's first scan.</summary>
+    /// <summary>One more speaker, e.g. one that comes on after the app's first scan.</summary>
     public async Task<SpeakerState> Add(string spec)
     {
         int i;
@@ -83,46 +72,31 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
         lock (_gate) return Snapshot(Find(name));
     }
 
-    // ---------------- on the speaker itself (its buttons, its remote) ----------------
+    // On the speaker itself, as its buttons or remote would.
+    public void SetVolume(string name, int level) => Change(() => { Find(name).Volume = Math.Clamp(level, 0, 100); });
 
-    public void SetVolume(string name, int level) =>
-        Change(() => { Find(name).Volume = Math.Clamp(level, 0, 100); });
+    public void Play(string name, string uri, string title) => Change(() => PlayStream(Find(name), uri, title));
 
-    public void Play(string name, string uri, string title) =>
-        Change(() => PlayStream(Find(name), uri, title));
-
-    public void Standby(string name) =>
-        Change(() => GoStandby(Find(name)));
+    public void Standby(string name) => Change(() => GoStandby(Find(name)));
 
     // ---------------- state and zones (always under _gate) ----------------
 
     sealed class Speaker(string name, int index, string source)
     {
-        public readonly string Name = name;
-        public readonly string Ip = $"127.0.0.{index + 2}";
+        public readonly string Name = name, Ip = $"127.0.0.{index + 2}";
         // A locally administered MAC, unique per index.
         public readonly string DeviceId = $"02B05E{index + 1:X6}";
-        public readonly string Type = "SoundTouch 10";
-        public readonly string ModuleType = "sm2";
-        public readonly string Firmware = "27.0.6.46330.5043500";
         public int Volume = 30;
-        public bool On = source != "";
-        // "" (never played anything), UPNP (a stream: Uri and Title) or a source with no stream.
-        public string Source = source;
-        public string Uri = "", Title = "";
-        public bool Playing = source != "";
+        public bool On = source != "", Playing = source != "", PowerPressed;
+        // "" (never played anything), UPNP (the stream Uri with its Title), or a source with no stream.
+        public string Source = source, Uri = "", Title = "";
         // Kept by SetAVTransportURI for the next Play.
         public string NextUri = "", NextTitle = "";
-        public bool PowerPressed;
         public Speaker? ZoneMaster;
         public readonly List<ChannelWriter<string>> Clients = new();
     }
 
-    Speaker Find(string name) =>
-        _list.FirstOrDefault(s => s.Name == name) ?? throw new ArgumentException("no speaker named " + name);
-
-    Speaker? ByMac(string mac) =>
-        _list.FirstOrDefault(s => s.DeviceId.Equals(mac.Trim(), StringComparison.OrdinalIgnoreCase));
+    Speaker Find(string name) => _list.FirstOrDefault(s => s.Name == name) ?? throw new ArgumentException("no speaker " + name);
 
     IEnumerable<Speaker> MembersOf(Speaker master) => _list.Where(s => s.ZoneMaster == master);
 
@@ -135,19 +109,19 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
                                 master?.DeviceId, master == null ? [] : MembersOf(master).Select(m => m.DeviceId).ToList());
     }
 
-    // Runs one change and sends each speaker whose now-playing or volume changed its update.
+    // Runs one change; each speaker whose now-playing or volume changed sends its update.
     T Change<T>(Func<T> act)
     {
         lock (_gate)
         {
-            var before = _list.Select(s => (NowPlaying(s).ToString(), s.Volume)).ToList();
+            var before = _list.Select(s => (NowPlaying(s), s.Volume)).ToList();
             var result = act();
             for (int i = 0; i < before.Count; i++)
             {
                 var s = _list[i];
                 var np = NowPlaying(s);
-                if (np.ToString() != before[i].Item1) Push(s, new("nowPlayingUpdated", np));
-                if (s.Volume != before[i].Volume) Push(s, new("volumeUpdated", VolumeXml(s)));
+                if (np != before[i].Item1) Push(s, $"<nowPlayingUpdated>{np}</nowPlayingUpdated>");
+                if (s.Volume != before[i].Volume) Push(s, $"<volumeUpdated>{VolumeXml(s)}</volumeUpdated>");
             }
             return result;
         }
@@ -159,8 +133,7 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
     static void Detach(Speaker s)
     {
         if (s.ZoneMaster is not { } p) return;
-        (s.Source, s.Uri, s.Title, s.Playing) = (p.Source, p.Uri, p.Title, p.Playing);
-        s.ZoneMaster = null;
+        (s.Source, s.Uri, s.Title, s.Playing, s.ZoneMaster) = (p.Source, p.Uri, p.Title, p.Playing, null);
     }
 
     static void Drop(Speaker member)
@@ -182,15 +155,11 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
         Drop(s);
     }
 
-    // On again: the last stream or source.
-    static void PowerOn(Speaker s) => (s.On, s.Playing) = (true, s.Source != "");
-
-    // The speaker joins master's zone, leaving any zone it was in; a master's own members go.
+    // The speaker joins master's zone, leaving any zone it was in (its own members go to standby).
     void Join(Speaker s, Speaker master)
     {
         foreach (var m in MembersOf(s).ToList()) Drop(m);
-        s.ZoneMaster = master;
-        s.On = true;
+        (s.ZoneMaster, s.On) = (master, true);
     }
 
     // ---------------- hosting and SSDP ----------------
@@ -198,12 +167,10 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
     async Task<WebApplication> Host(Speaker s)
     {
         var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
-        builder.Services.AddLogging();
-        builder.Services.AddSingleton<IHostLifetime, NoLifetime>();
+        builder.Services.AddLogging().AddSingleton<IHostLifetime, NoLifetime>();
         builder.WebHost.UseKestrelCore().ConfigureKestrel(k =>
         {
-            foreach (var port in new[] { ApiPort, SocketPort, UpnpPort })
-                k.Listen(IPAddress.Parse(s.Ip), port);
+            foreach (var port in new[] { ApiPort, SocketPort, UpnpPort }) k.Listen(IPAddress.Parse(s.Ip), port);
         });
         var app = builder.Build();
         app.UseWebSockets();
@@ -213,21 +180,15 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
             SocketPort => Socket(s, ctx),
             _ => UpnpControl(s, ctx),
         });
-        try
-        {
-            await app.StartAsync();
-        }
-        catch
-        {
-            await app.DisposeAsync();
-            throw;
-        }
+        try { await app.StartAsync(); }
+        catch { await app.DisposeAsync(); throw; }
         return app;
     }
 
-    // One M-SEARCH: every speaker answers from its own address with its description's LOCATION.
+    // On an M-SEARCH every speaker answers from its own address with its description's LOCATION.
     async Task Ssdp()
     {
+        const string st = "urn:schemas-upnp-org:device:MediaRenderer:1";
         while (true)
         {
             UdpReceiveResult r;
@@ -239,9 +200,8 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
             lock (_gate) all = _list.ToList();
             foreach (var s in all)
             {
-                var st = "urn:schemas-upnp-org:device:MediaRenderer:1";
-                var reply = "HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\n" +
-                            $"LOCATION: http://{s.Ip}:{UpnpPort}/description.xml\r\nST: {st}\r\nUSN: uuid:{s.DeviceId}::{st}\r\n\r\n";
+                var reply = $"HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\nLOCATION: http://{s.Ip}:{UpnpPort}/description.xml\r\n" +
+                            $"ST: {st}\r\nUSN: uuid:{s.DeviceId}::{st}\r\n\r\n";
                 try
                 {
                     using var udp = new UdpClient(new IPEndPoint(IPAddress.Parse(s.Ip), 0));
@@ -268,9 +228,9 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
         }));
     }
 
-    public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
+    public void Dispose() => Task.Run(() => DisposeAsync().AsTask()).GetAwaiter().GetResult();
 
-    // The speakers' hosts leave Ctrl+C and stopping to their owner.
+    // The hosts leave Ctrl+C and stopping to their owner.
     sealed class NoLifetime : IHostLifetime
     {
         public Task WaitForStartAsync(CancellationToken ct) => Task.CompletedTask;
