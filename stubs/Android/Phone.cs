@@ -151,7 +151,7 @@ public sealed class Handset
     static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     readonly UiThread _ui = new();
-    readonly List<(Element Target, string Kind, string Text)> _items = new();
+    readonly List<(Element Target, string Kind, string Own, string Text)> _items = new();
     Window? _window;
     Dialog? _dialog;
 
@@ -313,7 +313,7 @@ public sealed class Handset
     {
         // A control is also found by the text around it: its card (Border), else its layout.
         var card = kind == "tap" && display.StartsWith('(') ? null : Parents(target).OfType<Border>().FirstOrDefault() ?? target.Parent;
-        _items.Add((target, kind, display + (card == null ? "" : " " + string.Join(" ", Texts(card)))));
+        _items.Add((target, kind, display, display + (card == null ? "" : " " + string.Join(" ", Texts(card)))));
         sb.Append($"[{_items.Count}] {display}\n");
     }
 
@@ -322,19 +322,23 @@ public sealed class Handset
         for (var p = e.Parent; p != null; p = p.Parent) yield return p;
     }
 
-    (Element Target, string Kind, string Text) Find(string kind, string target)
+    /// <summary>Item N, else the shortest whose own text holds every word, else the shortest
+    /// whose text with that around it does.</summary>
+    Element Find(string kind, string target)
     {
         Screen();
-        if (int.TryParse(target, out var n) && n >= 1 && n <= _items.Count) return _items[n - 1];
+        if (int.TryParse(target, out var n) && n >= 1 && n <= _items.Count) return _items[n - 1].Target;
         var words = target.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        return _items.Where(i => i.Kind == kind && words.All(w => i.Text.Contains(w, StringComparison.OrdinalIgnoreCase)))
-                     .OrderBy(i => i.Text.Length).FirstOrDefault() is { Target: not null } hit
-            ? hit : throw new InvalidOperationException("niet op het scherm: " + target);
+        bool Holds(string text) => words.All(w => text.Contains(w, StringComparison.OrdinalIgnoreCase));
+        var items = _items.Where(i => i.Kind == kind).ToList();
+        return (items.Where(i => Holds(i.Own)).OrderBy(i => i.Own.Length).FirstOrDefault().Target
+                ?? items.Where(i => Holds(i.Text)).OrderBy(i => i.Text.Length).FirstOrDefault().Target)
+               ?? throw new InvalidOperationException("niet op het scherm: " + target);
     }
 
     public void Tap(string target)
     {
-        var (e, _, _) = Find("tap", target);
+        var e = Find("tap", target);
         _ui.Run(() =>
         {
             if (e is Button b)
@@ -365,7 +369,7 @@ public sealed class Handset
 
     void Do(string kind, string target, Action<Element> act)
     {
-        var (e, _, _) = Find(kind, target);
+        var e = Find(kind, target);
         _ui.Run(() => { act(e); return 0; });
     }
 
@@ -446,7 +450,11 @@ public sealed class Phone : IDisposable
     Phone(string dataDir, IDictionary<string, string>? env)
     {
         var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
-        foreach (var a in new[] { "exec", typeof(Phone).Assembly.Location, "--data", dataDir }) start.ArgumentList.Add(a);
+        // The app runs on the calling program's dependencies, which hold the app's own.
+        var deps = ((string)AppContext.GetData("APP_CONTEXT_DEPS_FILES")!).Split(';')[0];
+        foreach (var a in new[] { "exec", "--depsfile", deps, "--runtimeconfig", deps.Replace(".deps.json", ".runtimeconfig.json"),
+                                  typeof(Phone).Assembly.Location, "--data", dataDir })
+            start.ArgumentList.Add(a);
         foreach (var (k, v) in env ?? new Dictionary<string, string>()) start.Environment[k] = v;
         _process = System.Diagnostics.Process.Start(start)!;
         _process.StandardInput.AutoFlush = true;

@@ -29,6 +29,13 @@ public abstract class PhoneTest : IDisposable
     protected static readonly Station Jazz = new("Jazz FM", "http://127.0.0.1:8095/stream/jazz");
     protected static readonly Station Nieuws = new("Nieuws 24", "http://127.0.0.1:8095/stream/nieuws");
 
+    /// <summary>Waits until the condition holds, at most 15 s.</summary>
+    protected static void Until(Func<bool> condition, string what)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(15); !condition(); Thread.Sleep(100))
+            if (DateTime.UtcNow > end) Assert.Fail("never: " + what);
+    }
+
     public virtual void Dispose()
     {
         foreach (var phone in _phones) phone.Stop();
