@@ -418,7 +418,6 @@ public sealed class Handset
         {
             return "! " + e.Message + "\n" + Screen();
         }
-        Thread.Sleep(50);
         return Screen();
     }
 

@@ -30,7 +30,7 @@ public sealed class StationDirectory : IDisposable
     readonly List<JsonObject> _stations;
     readonly Dictionary<string, JsonObject> _streams = new();
     readonly WebApplication _app;
-    int _requests;
+    int _requests, _listeners;
 
     /// <summary>Starts serving on baseUrl: the built-in catalogue (stations.json plus the generated
     /// rest), or only the stations of catalogueJson (a JSON array in the directory's own fields).</summary>
@@ -66,6 +66,9 @@ public sealed class StationDirectory : IDisposable
     /// <summary>How many requests it has answered, on any path.</summary>
     public int Requests => Volatile.Read(ref _requests);
 
+    /// <summary>How many clients are reading a stream now.</summary>
+    public int Listeners => Volatile.Read(ref _listeners);
+
     /// <summary>Stops at once: open streams end and the port is free again.</summary>
     public void Dispose()
     {
@@ -83,6 +86,7 @@ public sealed class StationDirectory : IDisposable
         }
         ctx.Response.ContentType = "audio/mpeg";
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, _app.Lifetime.ApplicationStopping);
+        Interlocked.Increment(ref _listeners);
         try
         {
             while (true)
@@ -93,6 +97,7 @@ public sealed class StationDirectory : IDisposable
             }
         }
         catch (OperationCanceledException) { }
+        finally { Interlocked.Decrement(ref _listeners); }
     }
 
     /// <summary>Makes the station's urls absolute and remembers which one /stream/{id} plays.</summary>

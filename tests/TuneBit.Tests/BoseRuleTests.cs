@@ -1,6 +1,3 @@
-using System.Net;
-using System.Text;
-
 namespace TuneBit.Tests;
 
 /// <summary>The zone and playback rules of BoseService, against one speaker address that
@@ -8,30 +5,9 @@ namespace TuneBit.Tests;
 public sealed class BoseRuleTests : IDisposable
 {
     const string Ip = "127.0.0.60", Control = "http://127.0.0.60:8090/AVTransport/Control";
-    readonly HttpListener _http = new();
-    readonly List<string> _requests = new();
-    Func<string, (int Status, string Body)> _answer = _ => (200, "<status>ok</status>");
+    readonly FakeHost _speaker = new($"http://{Ip}:8090/") { Answer = _ => (200, "<status>ok</status>") };
 
-    public BoseRuleTests()
-    {
-        _http.Prefixes.Add($"http://{Ip}:8090/");
-        _http.Start();
-        Task.Run(async () =>
-        {
-            while (true)
-            {
-                var ctx = await _http.GetContextAsync();
-                var request = ctx.Request.Url!.AbsolutePath + " " + await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-                lock (_requests) _requests.Add(request);
-                var (status, body) = _answer(request);
-                ctx.Response.StatusCode = status;
-                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                ctx.Response.Close();
-            }
-        });
-    }
-
-    public void Dispose() => _http.Close();
+    public void Dispose() => _speaker.Dispose();
 
     static Speaker At(string mac) => new(mac, "SoundTouch 10", Ip, mac, Control);
 
@@ -43,7 +19,7 @@ public sealed class BoseRuleTests : IDisposable
     [InlineData("<zone master='AAA'><member>BBB</member></zone>", "BBB", "BBB", "member", null, "BBB")]
     public void GetZoneInfo_gives_the_role_master_and_known_members(string zone, string mac, string all, string role, string? master, string members)
     {
-        _answer = _ => (200, zone);
+        _speaker.Answer = _ => (200, zone);
         var info = BoseService.GetZoneInfo(At(mac), all.Split(' ').Select(At).ToList()).Result;
         Assert.Equal((role, master, members), (info.Role, info.Master?.Mac, string.Join(" ", info.Members.Select(m => m.Mac))));
     }
@@ -52,7 +28,7 @@ public sealed class BoseRuleTests : IDisposable
     public void PlayOnSelection_plays_on_the_first_and_never_names_it_as_a_zone_member()
     {
         Assert.Equal("200", BoseService.PlayOnSelection(new() { At("AAA"), At("BBB"), At("AAA") }, "http://radio/jazz", "Jazz").Result);
-        Assert.Contains($"/setZone <zone master=\"AAA\"><member ipaddress=\"{Ip}\">BBB</member></zone>", _requests);
+        Assert.Contains($"/setZone <zone master=\"AAA\"><member ipaddress=\"{Ip}\">BBB</member></zone>", _speaker.Requests);
     }
 
     [Theory]
@@ -61,12 +37,12 @@ public sealed class BoseRuleTests : IDisposable
     [InlineData("kapot", "500")]
     public void A_refused_stream_reports_the_fault_after_a_retry_without_metadata(string fault, string result)
     {
-        _answer = r => r.Contains("SetAVTransportURI") ? (500, fault) : (200, "");
+        _speaker.Answer = r => r.Contains("SetAVTransportURI") ? (500, fault) : (200, "");
         Assert.Equal(result, BoseService.Play(Control, "https://radio/jazz?", "Jazz & Co").Result);
-        var sets = _requests.Where(r => r.Contains("SetAVTransportURI")).ToList();
+        var sets = _speaker.Requests.Where(r => r.Contains("SetAVTransportURI")).ToList();
         Assert.Equal(2, sets.Count);
         Assert.Contains("Jazz &amp;amp; Co", sets[0]);
         Assert.Contains("<CurrentURI>http://radio/jazz</CurrentURI><CurrentURIMetaData></CurrentURIMetaData>", sets[1]);
-        Assert.Contains("<u:Play ", _requests.Last());
+        Assert.Contains("<u:Play ", _speaker.Requests.Last());
     }
 }

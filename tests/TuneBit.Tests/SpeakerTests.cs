@@ -77,6 +77,7 @@ public class SpeakerTests : PhoneTest
         BoseService.SetZone(Known("Woonkamer"), new() { Known("Keuken") }).Wait();
         var phone = Scanned();
 
+        phone.Wait("via Bluetooth");
         phone.Tap("Slaapkamer");
         phone.Tap("Slaapkamer stoppen");
         Until(() => Home.State("Slaapkamer").Standby, "Slaapkamer in standby");
