@@ -34,12 +34,12 @@ public class SpeakerTests : PhoneTest
     public void The_scan_lists_the_answering_speakers_first_and_a_missing_one_is_forgotten_after_confirming()
     {
         SpeakerStore.Save(new() { Cached("Zolder", 1) });
-        var screen = Scanned().Screen();
+        var phone = Scanned();
+        var screen = phone.Screen();
         var order = new[] { "Keuken", "Slaapkamer", "Woonkamer", "Zolder", "niet gevonden" }.Select(n => screen.IndexOf(n)).ToList();
         Assert.Equal(order.Order(), order);
         Assert.DoesNotContain(-1, order);
 
-        var phone = Scanned();
         Assert.Contains("'Zolder' uit de lijst verwijderen?", phone.Tap("Verwijderen"));
         Assert.Contains("Zolder", phone.Answer("Annuleer"));
         phone.Tap("Verwijderen");
@@ -100,7 +100,7 @@ public class SpeakerTests : PhoneTest
         Home.Play("Woonkamer", Jazz.Url, Jazz.Name);
         Home.Play("Keuken", Nieuws.Url, Nieuws.Name);
         var phone = Scanned();
-        phone.Wait("speelt: Nieuws 24");
+        foreach (var shown in new[] { "speelt: Nieuws 24", "speelt: Jazz FM", "via Bluetooth" }) phone.Wait(shown);
         phone.Tap("Stop alles");
         Until(() => Home.All.All(s => s.Standby), "every speaker in standby");
     }
@@ -142,12 +142,12 @@ public class SpeakerTests : PhoneTest
     {
         StationStore.Save(new() { Jazz });
         Home.Play("Woonkamer", Jazz.Url, Jazz.Name);
-        var screen = Scanned().Screen();
-        Assert.Contains("(● | Woonkamer | speelt: Jazz FM)", screen);
+        var phone = Scanned();
+        phone.Wait("via Bluetooth");
+        var screen = phone.Wait("(● | Woonkamer | speelt: Jazz FM)");
         Assert.Contains("(● | Keuken)", screen);
         Assert.Contains("(● | Slaapkamer | via Bluetooth)", screen);
 
-        var phone = Launch();
         Home.Play("Keuken", "http://127.0.0.1:8095/stream/elders", "Radio Elders");
         phone.Wait("(● | Keuken | speelt: Radio Elders)");
         Home.Standby("Woonkamer");
