@@ -152,6 +152,7 @@ public sealed class Handset
 
     readonly UiThread _ui = new();
     readonly List<(Element Target, string Kind, string Own, string Text)> _items = new();
+    IMauiContext? _context;
     Window? _window;
     Dialog? _dialog;
 
@@ -191,8 +192,6 @@ public sealed class Handset
         });
         return phone;
     }
-
-    IMauiContext? _context;
 
     internal IMauiContext Context(IServiceProvider appServices) => _context = new MauiContext(new PhoneServices(appServices, this));
 

@@ -212,7 +212,7 @@ public class SpeakerTests : PhoneTest
         phone.Wait("(+1 luisteren mee)");
         phone.Tap("ⓘ (+1 luisteren mee)");
         var stats = phone.Wait("verbonden (gabbo, poort 8080)");
-        foreach (var line in new[] { "IP            127.0.0.2", $"MAC           {Known("Woonkamer").Mac}", "Firmware", "Module",
+        foreach (var line in new[] { "IP            127.0.0.2", $"MAC           {Known("Woonkamer").Mac}", "Firmware      27.0.6.46330.5043500", "Module        sm2",
                                      "Status        PLAY_STATE", $"Stream        {Jazz.Url}", "Rol           baas (+1 luistert mee)" })
             Assert.Contains(line, stats);
     }
