@@ -151,7 +151,7 @@ public sealed class Handset
     static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     readonly UiThread _ui = new();
-    readonly List<(Element Target, string Kind, string Own, string Text)> _items = new();
+    readonly List<(Element Target, string Kind, string[] Shown, string Own, string Text)> _items = new();
     IMauiContext? _context;
     Window? _window;
     Dialog? _dialog;
@@ -264,7 +264,8 @@ public sealed class Handset
         if (e is VisualElement { IsVisible: false }) return;
         if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
         {
-            Add(sb, v, "tap", "(" + string.Join(" | ", Texts(v)) + ")");
+            var texts = Texts(v).ToArray();
+            Add(sb, v, "tap", "(" + string.Join(" | ", texts) + ")", texts);
             inTap = true;
         }
         switch (e)
@@ -273,7 +274,7 @@ public sealed class Handset
                 if (!inTap && !string.IsNullOrEmpty(l.Text)) sb.Append(l.Text).Append('\n');
                 return;
             case Button b:
-                Add(sb, b, "tap", $"[{b.Text}]" + (b.IsEnabled ? "" : " (uit)"));
+                Add(sb, b, "tap", $"[{b.Text}]" + (b.IsEnabled ? "" : " (uit)"), b.Text);
                 return;
             case Entry en:
                 Add(sb, en, "type", $"veld \"{en.Text}\" ({en.Placeholder})");
@@ -308,11 +309,11 @@ public sealed class Handset
         _ => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Texts),
     };
 
-    void Add(StringBuilder sb, Element target, string kind, string display)
+    void Add(StringBuilder sb, Element target, string kind, string display, params string[] shown)
     {
         // A control is also found by the text around it: its card (Border), else its layout.
         var card = kind == "tap" && display.StartsWith('(') ? null : Parents(target).OfType<Border>().FirstOrDefault() ?? target.Parent;
-        _items.Add((target, kind, display, display + (card == null ? "" : " " + string.Join(" ", Texts(card)))));
+        _items.Add((target, kind, shown, display, display + (card == null ? "" : " " + string.Join(" ", Texts(card)))));
         sb.Append($"[{_items.Count}] {display}\n");
     }
 
@@ -321,8 +322,8 @@ public sealed class Handset
         for (var p = e.Parent; p != null; p = p.Parent) yield return p;
     }
 
-    /// <summary>Item N, else the shortest whose own text holds every word, else the shortest
-    /// whose text with that around it does.</summary>
+    /// <summary>Item N, else the shortest that shows exactly that text, else the shortest whose
+    /// own text holds every word, else the shortest whose text with that around it does.</summary>
     Element Find(string kind, string target)
     {
         Screen();
@@ -330,7 +331,8 @@ public sealed class Handset
         var words = target.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         bool Holds(string text) => words.All(w => text.Contains(w, StringComparison.OrdinalIgnoreCase));
         var items = _items.Where(i => i.Kind == kind).ToList();
-        return (items.Where(i => Holds(i.Own)).OrderBy(i => i.Own.Length).FirstOrDefault().Target
+        return (items.Where(i => i.Shown.Contains(target.Trim(), StringComparer.OrdinalIgnoreCase)).OrderBy(i => i.Own.Length).FirstOrDefault().Target
+                ?? items.Where(i => Holds(i.Own)).OrderBy(i => i.Own.Length).FirstOrDefault().Target
                 ?? items.Where(i => Holds(i.Text)).OrderBy(i => i.Text.Length).FirstOrDefault().Target)
                ?? throw new InvalidOperationException("niet op het scherm: " + target);
     }

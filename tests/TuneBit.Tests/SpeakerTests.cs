@@ -118,8 +118,6 @@ public class SpeakerTests : PhoneTest
         Assert.Contains("(● | Woonkamer | speelt: Jazz FM (+1 luisteren mee))", phone.Wait("(+1 luisteren mee)"));
         Assert.Contains("(● | Keuken | luistert mee met Woonkamer)", screen);
 
-        phone.Tap("Woonkamer");
-        phone.Tap("Woonkamer");
         phone.Tap("Slaapkamer");
         phone.Tap("— Jazz FM");
         phone.Wait("(+2 luisteren mee)");
