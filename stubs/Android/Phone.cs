@@ -311,8 +311,9 @@ public sealed class Handset
 
     void Add(StringBuilder sb, Element target, string kind, string display, params string[] shown)
     {
-        // A control is also found by the text around it: its card (Border), else its layout.
-        var card = kind == "tap" && display.StartsWith('(') ? null : Parents(target).OfType<Border>().FirstOrDefault() ?? target.Parent;
+        // A control is also found by the text around it: its card (Border), else its layout. A
+        // tappable area is found by the text inside it.
+        var card = kind == "tap" && target is not Button ? null : Parents(target).OfType<Border>().FirstOrDefault() ?? target.Parent;
         _items.Add((target, kind, shown, display, display + (card == null ? "" : " " + string.Join(" ", Texts(card)))));
         sb.Append($"[{_items.Count}] {display}\n");
     }
