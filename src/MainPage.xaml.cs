@@ -452,8 +452,9 @@ public partial class MainPage : ContentPage
             try { await BoseService.Volume(sp.Ip, m.Volume); } catch { }
         }
         // This overwrites the per-speaker statuses that PlayStationOn and JoinGroup showed along
-        // the way.
-        Status($"Scene '{scene.Name}' speelt.", StatusKind.Success);
+        // the way, but only when every member plays.
+        if (members.All(t => _playing[t.sp.Mac]))
+            Status($"Scene '{scene.Name}' speelt.", StatusKind.Success);
     }
 
     // ---------- Verras me ("surprise me") ----------
@@ -830,6 +831,7 @@ public partial class MainPage : ContentPage
             }
             var station = hit.Station;
             await PlayStationOn(sp, station, keepPanelOpen: true);
+            if (!_playing[sp.Mac]) return; // PlayStationOn showed the failure
             _surpriseHit[sp.Mac] = hit;
             // The country is shown in parentheses only when it is known.
             var loc = string.IsNullOrWhiteSpace(hit.Country) ? "" : " (" + hit.Country + ")";

@@ -138,8 +138,8 @@ namespace TuneBitsApp
             bool ok = await DisplayAlert("Scene verwijderen",
                                          $"'{sc.Name}' verwijderen?", "Verwijderen", "Annuleer");
             if (!ok) return;
-            // Matches by name, so every scene sharing this name is removed, not only this row's.
-            _scenes.RemoveAll(x => x.Name == sc.Name);
+            // Only this row's scene is removed, even when another scene shares its name.
+            _scenes.Remove(sc);
             SceneStore.Save(_scenes);
             Render();
         }

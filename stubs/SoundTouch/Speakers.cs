@@ -72,6 +72,12 @@ public sealed partial class Speakers : IAsyncDisposable, IDisposable
         lock (_gate) return Snapshot(Find(name));
     }
 
+    /// <summary>How many now-playing websockets are open on the speaker.</summary>
+    public int Listeners(string name)
+    {
+        lock (_gate) return Find(name).Clients.Count;
+    }
+
     // On the speaker itself, as its buttons or remote would.
     public void SetVolume(string name, int level) => Change(() => { Find(name).Volume = Math.Clamp(level, 0, 100); });
 

@@ -104,16 +104,21 @@ public class AppTests : PhoneTest
     }
 
     [Fact]
-    public void A_scene_is_deleted_only_after_confirming()
+    public void A_scene_is_deleted_only_after_confirming_and_alone()
     {
-        SpeakerStore.Save(new() { Cached("Woonkamer", 1) });
-        SceneStore.Save(new() { new Scene("Avond", Jazz.Name, Jazz.Url, new() { new("0CB2B7FF0001", 20) }) });
+        SpeakerStore.Save(new() { Cached("Woonkamer", 1), Cached("Keuken", 2) });
+        SceneStore.Save(new() { new Scene("Avond", Jazz.Name, Jazz.Url, new() { new("0CB2B7FF0001", 20) }),
+                                new Scene("Avond", Jazz.Name, Jazz.Url, new() { new("0CB2B7FF0002", 20) }) });
         var phone = Launch();
         phone.Tap("☰");
         phone.Tap("Scenes");
-        Assert.Contains("'Avond' verwijderen?", phone.Tap("✖ Avond"));
-        Assert.Contains("(Avond | Jazz FM | Woonkamer)", phone.Answer("Annuleer"));
-        phone.Tap("✖ Avond");
-        Assert.Contains("Nog geen scenes.", phone.Answer("Verwijderen"));
+        Assert.Contains("'Avond' verwijderen?", phone.Tap("✖ Avond Keuken"));
+        Assert.Contains("(Avond | Jazz FM | Keuken)", phone.Answer("Annuleer"));
+        phone.Tap("✖ Avond Keuken");
+        var screen = phone.Answer("Verwijderen");
+        Assert.Contains("(Avond | Jazz FM | Woonkamer)", screen);
+        Assert.DoesNotContain("Keuken", screen);
+        Reload();
+        Assert.Equal("0CB2B7FF0001", Assert.Single(Assert.Single(SceneStore.Load()).Members).SpeakerMac);
     }
 }

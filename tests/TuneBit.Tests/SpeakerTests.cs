@@ -21,6 +21,7 @@ public class SpeakerTests : PhoneTest
     {
         var phone = Launch();
         phone.Wait($"{reachable} speaker(s) bereikbaar");
+        Until(() => Home.All.All(s => Home.Listeners(s.Name) > 0), "the app listening to every speaker");
         return phone;
     }
 
