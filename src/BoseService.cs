@@ -89,7 +89,7 @@ public static class BoseService
     // ---------------- Nerd Stats: /info + /now_playing + WS alive ----------------
 
     public record NerdStats(string Source, string PlayStatus, string Location, string Track, string Artist,
-                            string Firmware, string Model, string ApiVersion, bool WsAlive);
+                            string Firmware, string Model, string Module, bool WsAlive);
 
     public static async Task<NerdStats> GetNerdStats(Speaker sp)
     {
@@ -140,7 +140,6 @@ public static class BoseService
         }
         catch { }
 
-        // The ApiVersion field is filled from moduleType.
         return new NerdStats(src, play, loc, track, artist, firmware, model, module, ws);
     }
 
@@ -174,29 +173,25 @@ public static class BoseService
         var handled = new HashSet<string>();
         foreach (var sp in all)
         {
-            XElement? z;
-            List<XElement> slaves;
-            Speaker? master;
-            string body;
             try
             {
                 var x = XDocument.Parse(await Http.GetStringAsync($"http://{sp.Ip}:8090/getZone"));
-                z = x.Descendants("zone").FirstOrDefault();
+                var z = x.Descendants("zone").FirstOrDefault();
                 var masterMac = (string?)z?.Attribute("master") ?? "";
                 // A group's master and its members all report the same master MAC. The handled set
                 // sends removeZoneSlave once per group. A MAC is only marked handled after the
                 // request was sent, and this set compares MACs case-sensitively.
                 if (string.IsNullOrEmpty(masterMac) || handled.Contains(masterMac)) continue;
 
-                slaves = z!.Elements("member").ToList();
+                var slaves = z!.Elements("member").ToList();
                 if (slaves.Count == 0) continue;
 
-                master = all.FirstOrDefault(x2 => x2.Mac.Equals(masterMac, StringComparison.OrdinalIgnoreCase));
+                var master = all.FirstOrDefault(s => s.Mac.Equals(masterMac, StringComparison.OrdinalIgnoreCase));
                 if (master == null) continue;
 
                 // The member list is copied from the zone reply. A member without an ipaddress
                 // attribute gets an empty one.
-                body = $"<zone master=\"{masterMac}\">" +
+                var body = $"<zone master=\"{masterMac}\">" +
                        string.Concat(slaves.Select(m => $"<member ipaddress=\"{(string?)m.Attribute("ipaddress")}\">{m.Value}</member>")) +
                        "</zone>";
                 await PostST(master.Ip, "removeZoneSlave", body);
@@ -374,10 +369,9 @@ public static class BoseService
             try
             {
                 var xd = XDocument.Parse(body);
-                var fault = xd.Descendants().FirstOrDefault(e => e.Name.LocalName == "errorDescription")?.Value
-                            ?? xd.Descendants().FirstOrDefault(e => e.Name.LocalName == "faultstring")?.Value
-                            ?? "";
-                detail = fault;
+                detail = xd.Descendants().FirstOrDefault(e => e.Name.LocalName == "errorDescription")?.Value
+                         ?? xd.Descendants().FirstOrDefault(e => e.Name.LocalName == "faultstring")?.Value
+                         ?? "";
             }
             catch { }
             // Trim removes the trailing space when no errorDescription or faultstring was found,
@@ -422,8 +416,8 @@ public static class BoseService
                 var remaining = deadline - DateTime.UtcNow;
                 if (remaining <= TimeSpan.Zero) break;
                 var recvTask = udp.ReceiveAsync();
-                var timoutTask = Task.Delay(remaining);
-                var done = await Task.WhenAny(recvTask, timoutTask);
+                var timeoutTask = Task.Delay(remaining);
+                var done = await Task.WhenAny(recvTask, timeoutTask);
                 if (done != recvTask) break;
 
                 var result = await recvTask;

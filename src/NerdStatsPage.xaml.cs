@@ -38,10 +38,10 @@ public partial class NerdStatsPage : ContentPage
     }
 
     /// <summary>
-    /// Left-aligns the key in 14 columns, so qk("IP", "x") gives "IP", 12 spaces, then "x". Columns
+    /// Left-aligns the key in 14 columns, so Row("IP", "x") gives "IP", 12 spaces, then "x". Columns
     /// only line up in StatsBody's monospace font.
     /// </summary>
-    internal static string qk(string k, string v) => $"{k,-14}{v}";
+    internal static string Row(string k, string v) => $"{k,-14}{v}";
 
     private string Format(BoseService.NerdStats s)
     {
@@ -57,24 +57,24 @@ public partial class NerdStatsPage : ContentPage
         var lines = new[]
         {
             "-- NETWERK --",
-            qk("IP", _sp.Ip),
-            qk("MAC", _sp.Mac),
-            qk("WebSocket", s.WsAlive ? "verbonden (gabbo, poort 8080)" : "geen verbinding"),
+            Row("IP", _sp.Ip),
+            Row("MAC", _sp.Mac),
+            Row("WebSocket", s.WsAlive ? "verbonden (gabbo, poort 8080)" : "geen verbinding"),
             "",
             "-- HARDWARE --",
-            qk("Model", _sp.Name),
-            qk("Firmware", s.Firmware),
-            qk("Module", s.ApiVersion),
+            Row("Model", _sp.Name),
+            Row("Firmware", s.Firmware),
+            Row("Module", s.Module),
             "",
             "-- AFSPELEN --",
-            qk("Bron", s.Source),
-            qk("Status", string.IsNullOrEmpty(s.PlayStatus) ? "-" : s.PlayStatus),
-            qk("Stream", string.IsNullOrEmpty(s.Location) ? "-" : s.Location),
-            qk("Track", string.IsNullOrEmpty(s.Track) ? "-" : s.Track),
-            qk("Artiest", string.IsNullOrEmpty(s.Artist) ? "-" : s.Artist),
+            Row("Bron", s.Source),
+            Row("Status", string.IsNullOrEmpty(s.PlayStatus) ? "-" : s.PlayStatus),
+            Row("Stream", string.IsNullOrEmpty(s.Location) ? "-" : s.Location),
+            Row("Track", string.IsNullOrEmpty(s.Track) ? "-" : s.Track),
+            Row("Artiest", string.IsNullOrEmpty(s.Artist) ? "-" : s.Artist),
             "",
             "-- GROEP --",
-            qk("Rol", role),
+            Row("Rol", role),
         };
         // The empty entries become blank lines between sections.
         return string.Join("\n", lines);
