@@ -339,7 +339,7 @@ public partial class MainPage : ContentPage
             SceneOverlayList.Children.Add(BuildSceneOverlayRow(sc));
 
         // Theme colours are applied every time the overlay opens.
-        SceneOverlayCard.Stroke = (Brush)Theme.Border;
+        SceneOverlayCard.Stroke = Theme.Border;
         SceneOverlayCard.BackgroundColor = Theme.Surface;
         SceneOverlayTitle.TextColor = Theme.TextMuted;
         SceneOverlayRule.Color = Theme.SurfaceLight;
@@ -570,7 +570,7 @@ public partial class MainPage : ContentPage
             IsVisible = playing && !string.IsNullOrEmpty(npText),
         };
 
-        View card;
+        View missingCard;
         // Off-network cards get no tap, no volume slider and no _ui entry, so monitor updates
         // never reach them.
         if (!reachable)
@@ -592,7 +592,7 @@ public partial class MainPage : ContentPage
 
             var missingCol = new VerticalStackLayout { Spacing = 8, Children = { nameRow, nowPlaying, forget } };
 
-            card = new Border
+            missingCard = new Border
             {
                 Stroke = Theme.Border,
                 StrokeThickness = 1,
@@ -603,7 +603,7 @@ public partial class MainPage : ContentPage
                 Content = missingCol,
             };
             // Off-network cards never expand, even while selected.
-            return WrapWithXRay(card, sp);
+            return WrapWithXRay(missingCard, sp);
         }
 
         // Volume control, kept on every reachable card; the track colours
@@ -647,7 +647,7 @@ public partial class MainPage : ContentPage
         col.Children.Add(volume);
         if (selected) col.Children.Add(BuildActionPanel(sp, playing));
 
-        var card2 = new Border
+        var card = new Border
         {
             Stroke = selected ? Theme.Accent : Theme.Border,
             StrokeThickness = selected ? 2 : 1,
@@ -657,7 +657,7 @@ public partial class MainPage : ContentPage
             Content = col,
         };
 
-        return WrapWithXRay(card2, sp);
+        return WrapWithXRay(card, sp);
     }
 
     // X-Ray Mode (Settings): wraps a card in a borderless 'i' button that
@@ -730,11 +730,10 @@ public partial class MainPage : ContentPage
             });
             foreach (var (rep, station, count) in others)
             {
-                var target = rep; // closure capture per row
                 var extra = count > 1 ? $" (+{count - 1})" : "";
-                panel.Children.Add(MakeActionRow("+", $"{DisplayName(target)} — {station}{extra}", Theme.Accent, async () =>
+                panel.Children.Add(MakeActionRow("+", $"{DisplayName(rep)} — {station}{extra}", Theme.Accent, async () =>
                 {
-                    await JoinGroup(sp, target, station);
+                    await JoinGroup(sp, rep, station);
                 }));
             }
         }

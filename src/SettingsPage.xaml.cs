@@ -63,7 +63,6 @@ public partial class SettingsPage : ContentPage
                                    ThemeId.Flitsend, ThemeId.Zomer,
                                    ThemeId.HoogContrast })
         {
-            var captured = id;
             var def = Theme.For(id);
             bool active = Theme.Current == id;
 
@@ -81,7 +80,7 @@ public partial class SettingsPage : ContentPage
             // inside its own handler.
             btn.Clicked += (_, _) =>
             {
-                Theme.Apply(captured, true);
+                Theme.Apply(id, true);
                 ApplyTheme();
                 RenderThemes(); // markeer het vinkje bij het nieuwe thema
             };
