@@ -66,7 +66,7 @@ namespace TuneBitsApp
             foreach (var s in doc.RootElement.EnumerateArray())
             {
                 string name = s.TryGetProperty("name", out var nEl) ? nEl.GetString() ?? "" : "";
-                string urlR = s.TryGetProperty("url_resolved", out var rEl) ? rEl.GetString() ?? "" : "";
+                string urlResolved = s.TryGetProperty("url_resolved", out var rEl) ? rEl.GetString() ?? "" : "";
                 string url = s.TryGetProperty("url", out var uEl) ? uEl.GetString() ?? "" : "";
                 // Only a numeric 1 marks a stream as HLS; a missing or non-numeric value counts as
                 // not HLS.
@@ -77,7 +77,7 @@ namespace TuneBitsApp
                 int bitrate = s.TryGetProperty("bitrate", out var brEl) && brEl.ValueKind == JsonValueKind.Number ? brEl.GetInt32() : 0;
                 string codec = s.TryGetProperty("codec", out var coEl) ? coEl.GetString() ?? "" : "";
                 if (hls) continue;
-                string playable = PickHttp(urlR, url);
+                string playable = PickHttp(urlResolved, url);
                 if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(playable)) continue;
                 var tagList = (tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                                           .Take(3).ToList();
@@ -88,13 +88,13 @@ namespace TuneBitsApp
             return list;
         }
 
-        private static string PickHttp(string a, string b)
+        private static string PickHttp(string resolved, string url)
         {
             // Plain http wins even over the resolved address. Without any http address, the
             // resolved one is used unless it is blank.
-            if (a.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) return a;
-            if (b.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) return b;
-            return string.IsNullOrWhiteSpace(a) ? b : a;
+            if (resolved.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) return resolved;
+            if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) return url;
+            return string.IsNullOrWhiteSpace(resolved) ? url : resolved;
         }
 
         public static string CleanUrl(string u)

@@ -44,7 +44,7 @@ public partial class SceneEditPage : ContentPage
 
         // Nieuwe scene: veldje open zodat typen meteen kan
         if (string.IsNullOrEmpty(_scene.Name))
-            Dispatcher.Dispatch(async () => { await System.Threading.Tasks.Task.Delay(200); NameEntry.Focus(); });
+            Dispatcher.Dispatch(async () => { await Task.Delay(200); NameEntry.Focus(); });
     }
 
     private void BuildStationPicker()
@@ -182,16 +182,16 @@ public partial class SceneEditPage : ContentPage
         bool isNew = string.IsNullOrEmpty(_scene.Name);
         // Members are rebuilt only from the currently known speakers. A stored member whose
         // speaker is not in the list is dropped on save.
-        var testMembers = new List<SceneMember>();
+        var members = new List<SceneMember>();
         foreach (var sp in _speakers)
             if (_enabled.GetValueOrDefault(sp.Mac, false))
-                testMembers.Add(new SceneMember(sp.Mac, _volume.GetValueOrDefault(sp.Mac, 30)));
-        string testStName = _pickedStation?.Name ?? "";
-        string testStUrl = _pickedStation?.Url ?? "";
+                members.Add(new SceneMember(sp.Mac, _volume.GetValueOrDefault(sp.Mac, 30)));
+        string stationName = _pickedStation?.Name ?? "";
+        string stationUrl = _pickedStation?.Url ?? "";
         // Only a new scene with no name, no station and no enabled room is left silently. Any
         // input at all leads to the name and duplicate checks.
         if (isNew && string.IsNullOrEmpty(newName) &&
-            string.IsNullOrEmpty(testStUrl) && testMembers.Count == 0)
+            string.IsNullOrEmpty(stationUrl) && members.Count == 0)
         {
             await Navigation.PopAsync();
             return;
@@ -231,7 +231,7 @@ public partial class SceneEditPage : ContentPage
         // This lookup is exact and case-sensitive. When no stored scene has the original name, the
         // scene is appended. Otherwise it is replaced in place and keeps its position in the list.
         int i = all.FindIndex(x => x.Name == _scene.Name);
-        var updated = new Scene(newName, testStName, testStUrl, testMembers);
+        var updated = new Scene(newName, stationName, stationUrl, members);
         if (i >= 0) all[i] = updated; else all.Add(updated);
         SceneStore.Save(all);
         await Navigation.PopAsync();
