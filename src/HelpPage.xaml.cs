@@ -98,8 +98,8 @@ namespace TuneBitsApp
             TitleLabel.TextColor = Theme.Text;
 
             // Headings get Theme.Text and body labels get Theme.TextMuted.
-            foreach (var l in new[] { Welcome, Intro, H1, Steps, H_Scenes, ScenesText, H2, Own, H4, Rules })
-                l.TextColor = l == Welcome || l == H1 || l == H_Scenes || l == H2 || l == H4
+            foreach (var l in new[] { Welcome, Intro, StartHeader, Steps, ScenesHeader, ScenesText, OwnHeader, Own, RulesHeader, Rules })
+                l.TextColor = l == Welcome || l == StartHeader || l == ScenesHeader || l == OwnHeader || l == RulesHeader
                     ? Theme.Text
                     : Theme.TextMuted;
 
